@@ -38,6 +38,7 @@ public class TFTPServerExTests
         Random.Shared.NextBytes(data);
         Assert.Empty(Transfer(2, "a", data));
         Assert.Equal(data, Transfer(1, "a"));
+        Assert.Null(Transfer(2, "../a", data));
         Assert.False(server.SetRootDir(""));
         Assert.Equal(root, server.GetRootDir());
         TFTPServer.Instance.TransmitOnly = true;

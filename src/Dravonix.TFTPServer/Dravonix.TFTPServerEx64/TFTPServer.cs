@@ -56,7 +56,8 @@ public class TFTPServer
         try
         {
             if (CheckPermision(request[1], client.Address.ToString()) == Permission.Denied) throw new UnauthorizedAccessException();
-            var name = Path.Join(RootDir, Encoding.ASCII.GetString(request[2..]).Split('\0')[0]);
+            var name = Path.GetFullPath(Path.Join(RootDir, Encoding.ASCII.GetString(request[2..]).Split('\0')[0]));
+            if (!name.StartsWith(Path.GetFullPath(RootDir + "/"))) throw new UnauthorizedAccessException();
             if (request[1] == 1)
             {
                 var bytes = File.ReadAllBytes(name);
