@@ -22,6 +22,7 @@ public class TFTPServerExTests
             file.AddRange(reply[4..]);
             byte[] packet = opCode == 1 ? [0, 4, 0, (byte)n] : [0, 3, 0, (byte)(n + 1), .. data.Skip(n * 512).Take(512)];
             udp.Send(packet, server);
+            if (n == 0) udp.Send(packet, server); // as if ACK 1 were lost
             if (opCode == 1 && reply.Length < 516) return [.. file];
         }
     }

@@ -75,7 +75,8 @@ public class TFTPServer
                     udp.Send([0, 4, (byte)(n >> 8), (byte)n]);
                     if (size < 512) break;
                     var data = udp.Receive(ref client);
-                    file.Write(data, 4, size = data.Length - 4);
+                    if (data[1] != 3 || data[3] != (byte)(n + 1)) n--;
+                    else file.Write(data, 4, size = data.Length - 4);
                 }
             }
         }
