@@ -65,8 +65,8 @@ namespace TFTPServerEx64
                 try
                 {
                     Log.Configure(configFullName);
+                    Log.Configure(configFullName);
                 }catch(Exception){}
-                Log.Configure(configFullName);
             }
             _Log = new Log();
         }
