@@ -48,7 +48,7 @@ public class TFTPServerExTests
         TFTPServer.Instance.TransmitOnly = false;
         TFTPServer.Instance.ReceiveOnly = true;
         Assert.True(server.GetTFTPReceiveOnly());
-        Assert.Equal(1, server.CheckPermision(1, "127.0.0.1"));
+        Assert.Equal((int)Permission.Denied, server.CheckPermision(1, "127.0.0.1"));
         server.Stop();
         Assert.False(server.Started());
         Assert.False(server.SetRootDir(root));
